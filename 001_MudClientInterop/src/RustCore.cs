@@ -31,6 +31,20 @@ public sealed unsafe class RustCore : ICore, IDisposable
     /// frame; the GUI thread → Drain → emit redraws on its very next frame).</summary>
     public event Action? Wakeup;
 
+    /// <summary>Creates the core at this wrapper's <see cref="Abi"/> and registers the wakeup. A
+    /// failed create leaves the handle at 0.</summary>
+    public RustCore()
+    {
+        _core = NativeMethods.mudcore_create(Abi);
+        if (_core == 0)
+        {
+            return;
+        }
+        // Weak: the core must not keep this wrapper alive; the trampoline checks the target.
+        _self = GCHandle.Alloc(this, GCHandleType.Weak);
+        NativeMethods.mudcore_set_wakeup(_core, &WakeTrampoline, GCHandle.ToIntPtr(_self));
+    }
+
     /// <summary>Tell the core where the platform user-data directory lives (sqlite cache
     /// rows: remembered characters, weapons) — run once at startup, before the first
     /// connection.</summary>
@@ -301,6 +315,15 @@ public sealed unsafe class RustCore : ICore, IDisposable
         }
     }
 
+    public int PhoneTransferStart(string character, byte[] settings, byte[] map)
+    {
+        fixed (byte* sp = settings)
+        fixed (byte* mp = map)
+        {
+            return NativeMethods.mudcore_phone_start(_core, character, sp, (nuint)settings.Length, mp, (nuint)map.Length);
+        }
+    }
+
     public int PhoneTransferStartBundle(string label, byte[] bundle)
     {
         fixed (byte* bp = bundle)
@@ -510,7 +533,7 @@ public sealed unsafe class RustCore : ICore, IDisposable
     // MapColor is 0xRRGGBB; the wire field is bgr u32 (0x00BBGGRR) — also NO_COLOR (0x1FFFFFFF)
     // clears. Wire conventions, converted at the boundary (same as the read side does for span
     // colors).
-    private static int ToBgr(MapColor? c) => c is { } k ? (k.B << 16) | (k.G << 8) | k.R : 0x1FFFFFFF;
+    internal static int ToBgr(MapColor? c) => c is { } k ? (k.B << 16) | (k.G << 8) | k.R : 0x1FFFFFFF;
 
     public bool SetMapConfirm(ulong session, bool on) =>
         NativeMethods.mudcore_map_set_confirm(_core, session, on ? (byte)1 : (byte)0) == MudStatus.Ok;

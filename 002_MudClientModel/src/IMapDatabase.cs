@@ -14,4 +14,4 @@ public readonly record struct MapColor(byte R, byte G, byte B)
 }
 public sealed record MapZone(long Id, string Name, string Desc,
     int MinX, int MinY, int MinZ, int MaxX, int MaxY, int MaxZ,
-    int GridXInc, int GridYInc, MapColor? Color);
+    int GridXInc, int GridYInc, MapColor? Color = null);

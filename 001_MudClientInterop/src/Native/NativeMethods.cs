@@ -173,14 +173,14 @@ internal static unsafe partial class NativeMethods
     internal static partial MudStatus mudcore_test_attach_tree(nint core, ulong session, byte* cbor, nuint len);
 
     /// <summary>
-    /// Unlike the length-taking calls, bare byte* strings like this one are read as NUL-terminated
-    /// UTF-8, so the buffer must carry a trailing zero.
+    /// Unlike the length-taking calls, string parameters like this one are marshalled as
+    /// NUL-terminated UTF-8, which is what the core reads.
     /// </summary>
-    [LibraryImport(Lib)]
-    internal static partial MudStatus mudcore_set_data_dir(nint core, byte* path);
+    [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial MudStatus mudcore_set_data_dir(nint core, string path);
 
-    [LibraryImport(Lib)]
-    internal static partial ulong mudcore_session_open(nint core, byte* host, ushort port, uint flags, byte* settingsName);
+    [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial ulong mudcore_session_open(nint core, string host, ushort port, uint flags, string settingsName);
 
     [LibraryImport(Lib)]
     internal static partial MudStatus mudcore_session_export_vars(nint core, ulong session, out MudBlob outVars);
@@ -191,14 +191,14 @@ internal static unsafe partial class NativeMethods
     [LibraryImport(Lib)]
     internal static partial MudStatus mudcore_session_expand(nint core, ulong session, byte* utf8, nuint len, out MudBlob outText);
 
-    [LibraryImport(Lib)]
-    internal static partial MudStatus mudcore_session_attach(nint core, ulong session, byte* settingsName);
+    [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial MudStatus mudcore_session_attach(nint core, ulong session, string settingsName);
 
-    [LibraryImport(Lib)]
-    internal static partial MudStatus mudcore_session_menu_click(nint core, ulong session, byte* itemId, byte* selword, byte* selline);
+    [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial MudStatus mudcore_session_menu_click(nint core, ulong session, string itemId, string selword, string selline);
 
-    [LibraryImport(Lib)]
-    internal static partial MudStatus mudcore_settings_import_file(nint core, byte* path, out MudBlob outTree);
+    [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial MudStatus mudcore_settings_import_file(nint core, string path, out MudBlob outTree);
 
     [LibraryImport(Lib)]
     internal static partial MudStatus mudcore_classstates_read(nint core, byte* bytes, nuint len, out MudBlob outStates);
@@ -214,24 +214,24 @@ internal static unsafe partial class NativeMethods
     /// Returns int instead of MudStatus, so its result uses a different code space from the other
     /// calls.
     /// </summary>
-    [LibraryImport(Lib)]
+    [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)]
     internal static partial int mudcore_phone_start(
-        nint core, byte* character, byte* settings, nuint settingsLen, byte* map, nuint mapLen);
+        nint core, string character, byte* settings, nuint settingsLen, byte* map, nuint mapLen);
 
-    [LibraryImport(Lib)]
-    internal static partial int mudcore_phone_start_bundle(nint core, byte* label, byte* bundle, nuint bundleLen);
+    [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial int mudcore_phone_start_bundle(nint core, string label, byte* bundle, nuint bundleLen);
 
-    [LibraryImport(Lib)]
-    internal static partial MudStatus mudcore_phone_url(nint core, byte* host, out MudBlob outUrl);
+    [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial MudStatus mudcore_phone_url(nint core, string host, out MudBlob outUrl);
 
-    [LibraryImport(Lib)]
-    internal static partial MudStatus mudcore_settings_load(nint core, byte* name, byte* cbor, nuint len);
+    [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial MudStatus mudcore_settings_load(nint core, string name, byte* cbor, nuint len);
 
-    [LibraryImport(Lib)]
-    internal static partial MudStatus mudcore_settings_query(nint core, byte* name, out MudBlob outTree);
+    [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial MudStatus mudcore_settings_query(nint core, string name, out MudBlob outTree);
 
-    [LibraryImport(Lib)]
-    internal static partial MudStatus mudcore_settings_update_item(nint core, byte* name, byte* cbor, nuint len);
+    [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial MudStatus mudcore_settings_update_item(nint core, string name, byte* cbor, nuint len);
 
     [LibraryImport(Lib)]
     internal static partial MudStatus mudcore_characters_list(nint core, out MudBlob outList);
@@ -246,97 +246,97 @@ internal static unsafe partial class NativeMethods
     [LibraryImport(Lib)]
     internal static partial MudStatus mudcore_drain(nint core, out MudEventBatch outBatch);
 
-    [LibraryImport(Lib)]
-    internal static partial MudStatus mudcore_map_import_file(nint core, byte* path, byte* name);
+    [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial MudStatus mudcore_map_import_file(nint core, string path, string name);
 
-    [LibraryImport(Lib)]
-    internal static partial MudStatus mudcore_map_load(nint core, byte* name, byte* cbor, nuint len);
+    [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial MudStatus mudcore_map_load(nint core, string name, byte* cbor, nuint len);
 
-    [LibraryImport(Lib)]
-    internal static partial MudStatus mudcore_map_get(nint core, byte* name, out MudBlob outMap);
+    [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial MudStatus mudcore_map_get(nint core, string name, out MudBlob outMap);
 
-    [LibraryImport(Lib)]
-    internal static partial MudStatus mudcore_map_get_zone(nint core, byte* name, long zoneId, out MudBlob outMap);
+    [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial MudStatus mudcore_map_get_zone(nint core, string name, long zoneId, out MudBlob outMap);
 
-    [LibraryImport(Lib)]
-    internal static partial MudStatus mudcore_map_list_zones(nint core, byte* name, out MudBlob outZones);
+    [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial MudStatus mudcore_map_list_zones(nint core, string name, out MudBlob outZones);
 
     /// <summary>
     /// The new zone id is written through the pointer only on success; read it only after checking
     /// the status.
     /// </summary>
-    [LibraryImport(Lib)]
-    internal static partial MudStatus mudcore_map_add_zone(nint core, byte* map, byte* name, long* outId);
+    [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial MudStatus mudcore_map_add_zone(nint core, string map, string name, out long outId);
 
-    [LibraryImport(Lib)]
-    internal static partial MudStatus mudcore_map_rename_zone(nint core, byte* map, long zoneId, byte* name);
+    [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial MudStatus mudcore_map_rename_zone(nint core, string map, long zoneId, string name);
 
-    [LibraryImport(Lib)]
-    internal static partial MudStatus mudcore_map_delete_zone(nint core, byte* map, long zoneId);
+    [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial MudStatus mudcore_map_delete_zone(nint core, string map, long zoneId);
 
     /// <summary>
     /// The cbor payload describes the rooms to move; outMoved receives how many rooms actually
     /// changed zone.
     /// </summary>
-    [LibraryImport(Lib)]
-    internal static partial MudStatus mudcore_map_set_rooms_zone(nint core, byte* map, byte* cbor, nuint len, nuint* outMoved);
+    [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial MudStatus mudcore_map_set_rooms_zone(nint core, string map, byte* cbor, nuint len, out nuint outMoved);
 
-    [LibraryImport(Lib)]
-    internal static partial MudStatus mudcore_map_attach(nint core, ulong session, byte* name);
+    [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial MudStatus mudcore_map_attach(nint core, ulong session, string name);
 
     /// <summary>
     /// Writes the room id through outRoom; a NotFound status is how "no current room" is reported.
     /// </summary>
-    [LibraryImport(Lib)]
-    internal static partial MudStatus mudcore_map_get_current_room(nint core, byte* name, long* outRoom);
+    [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial MudStatus mudcore_map_get_current_room(nint core, string name, out long outRoom);
 
-    [LibraryImport(Lib)]
-    internal static partial MudStatus mudcore_map_set_current_room(nint core, byte* name, long roomId);
+    [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial MudStatus mudcore_map_set_current_room(nint core, string name, long roomId);
 
-    [LibraryImport(Lib)]
-    internal static partial MudStatus mudcore_map_find_path(nint core, byte* name, long from, long to, out MudBlob outPath);
+    [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial MudStatus mudcore_map_find_path(nint core, string name, long from, long to, out MudBlob outPath);
 
-    [LibraryImport(Lib)]
+    [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)]
     internal static partial MudStatus mudcore_map_set_room_name(
-        nint core, byte* map, long roomId, byte* shortName);
+        nint core, string map, long roomId, string shortName);
 
-    [LibraryImport(Lib)]
-    internal static partial MudStatus mudcore_map_set_room_color(nint core, byte* map, long roomId, int color);
+    [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial MudStatus mudcore_map_set_room_color(nint core, string map, long roomId, int color);
 
-    [LibraryImport(Lib)]
-    internal static partial MudStatus mudcore_map_set_config(nint core, byte* map, byte* cbor, nuint len);
+    [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial MudStatus mudcore_map_set_config(nint core, string map, byte* cbor, nuint len);
 
-    [LibraryImport(Lib)]
-    internal static partial MudStatus mudcore_map_set_legend(nint core, byte* map, byte* cbor, nuint len);
+    [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial MudStatus mudcore_map_set_legend(nint core, string map, byte* cbor, nuint len);
 
-    [LibraryImport(Lib)]
-    internal static partial MudStatus mudcore_map_delete_room(nint core, byte* map, long roomId);
+    [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial MudStatus mudcore_map_delete_room(nint core, string map, long roomId);
 
-    [LibraryImport(Lib)]
-    internal static partial MudStatus mudcore_map_move_room(nint core, byte* map, long roomId, int x, int y, int z);
+    [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial MudStatus mudcore_map_move_room(nint core, string map, long roomId, int x, int y, int z);
 
-    [LibraryImport(Lib)]
-    internal static partial MudStatus mudcore_map_merge_rooms(nint core, byte* map, long keepId, long absorbId);
+    [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial MudStatus mudcore_map_merge_rooms(nint core, string map, long keepId, long absorbId);
 
-    [LibraryImport(Lib)]
+    [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)]
     internal static partial MudStatus mudcore_map_set_exit_command(
-        nint core, byte* map, long exitId, byte* command);
+        nint core, string map, long exitId, string command);
 
     /// <summary>
     /// twoWay is passed as an int, zero for false, since the C side takes a plain integer rather
     /// than a bool.
     /// </summary>
-    [LibraryImport(Lib)]
+    [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)]
     internal static partial MudStatus mudcore_map_set_exit_target(
-        nint core, byte* map, long exitId, long toId, int twoWay);
+        nint core, string map, long exitId, long toId, int twoWay);
 
     /// <summary>
     /// removed receives the number of exits deleted, which may be two when bothWays is non-zero and
     /// a reverse exit exists.
     /// </summary>
-    [LibraryImport(Lib)]
-    internal static partial MudStatus mudcore_map_delete_exit(nint core, byte* map, long exitId, int bothWays, nuint* removed);
+    [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial MudStatus mudcore_map_delete_exit(nint core, string map, long exitId, int bothWays, out nuint removed);
 
-    [LibraryImport(Lib)]
-    internal static partial MudStatus mudcore_map_set_room_script(nint core, byte* map, long roomId, byte* all, byte* walk);
+    [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial MudStatus mudcore_map_set_room_script(nint core, string map, long roomId, string all, string walk);
 }
