@@ -421,9 +421,13 @@ MudStatus mudcore_session_set_map_always_create(Core* c, uint64_t s, uint8_t on)
 MudStatus mudcore_map_set_confirm(Core* c, uint64_t s, uint8_t on) { return set_flag(c, s, &Session::confirm, on); }
 
 MudStatus mudcore_session_set_triggers_enabled(Core* c, uint64_t s, uint8_t on) {
-    auto st = set_flag(c, s, &Session::triggers, on);
-    if (st == Ok) guarded(c, [&] { push(c, EvTriggers, s, "", on != 0); return Ok; });
-    return st;
+    return guarded(c, [&] {
+        auto* ss = session(c, s);
+        if (!ss) return BadHandle;
+        ss->triggers = on != 0;
+        push(c, EvTriggers, s, "", on != 0);
+        return Ok;
+    });
 }
 
 MudStatus mudcore_session_map_undo(Core* c, uint64_t s) {
