@@ -438,14 +438,17 @@ MudStatus mudcore_session_menu_click(Core* c, uint64_t s, const char*, const cha
     return guarded(c, [&] { return session(c, s) ? NotFound : BadHandle; });
 }
 
-MudStatus mudcore_session_attach(Core* c, uint64_t s, const char* name) {
+// Ties the session to a settings (or map) name.
+static MudStatus attach(Core* c, uint64_t s, std::string Session::*field, const char* name) {
     return guarded(c, [&] {
         auto* ss = session(c, s);
         if (!ss) return BadHandle;
-        ss->settings = str(name);
+        ss->*field = str(name);
         return Ok;
     });
 }
+
+MudStatus mudcore_session_attach(Core* c, uint64_t s, const char* name) { return attach(c, s, &Session::settings, name); }
 
 MudStatus mudcore_session_export_items(Core* c, uint64_t s, MudBlob* out) {
     return guarded(c, [&] {
@@ -646,14 +649,7 @@ MudStatus mudcore_map_get_zone(Core* c, const char* name, int64_t zone, MudBlob*
     });
 }
 
-MudStatus mudcore_map_attach(Core* c, uint64_t s, const char* name) {
-    return guarded(c, [&] {
-        auto* ss = session(c, s);
-        if (!ss) return BadHandle;
-        ss->map = str(name);
-        return Ok;
-    });
-}
+MudStatus mudcore_map_attach(Core* c, uint64_t s, const char* name) { return attach(c, s, &Session::map, name); }
 
 MudStatus mudcore_map_get_current_room(Core* c, const char* name, int64_t* room) {
     return guarded(c, [&] {
