@@ -35,6 +35,24 @@ public class InMemoryCoreTests
     }
 
     [Fact]
+    public void DisconnectStopsOnlyItsOwnSessionsDrip()
+    {
+        using var core = new InMemoryCore();
+        var first = core.Connect("h", 1, "a");
+        var second = core.Connect("h", 1, "b");
+        core.Disconnect(first);
+        var sink = new RecordingSink();
+        bool Drip(ulong s) => sink.Events.Any(e => e.StartsWith($"line {s} ") && e.Contains("monster"));
+        for (var i = 0; i < 50 && !Drip(second); i++)
+        {
+            Thread.Sleep(100);
+            core.Drain(sink);
+        }
+        Assert.True(Drip(second));
+        Assert.False(Drip(first));
+    }
+
+    [Fact]
     public void SettingsKeysNameTheSlotAndCoverContentButNotId()
     {
         using var core = new InMemoryCore();

@@ -14,7 +14,7 @@ public sealed class InMemoryCore : ICore, IDisposable
     private readonly Dictionary<string, long> _currentRoom = new();
     private long _lineId;
     private ulong _session;
-    private Timer? _drip;
+    private readonly Dictionary<ulong, Timer> _drips = new();
 
     public event Action? Wakeup;
 
@@ -40,10 +40,9 @@ public sealed class InMemoryCore : ICore, IDisposable
             Span("100", ColorRef.Palette(9)),
             Span(" >", ColorRef.Palette(2)));
 
-        // Only the latest session's timer is kept. A second Connect replaces the field without
-        // disposing the first timer. The counter shown is read without incrementing, so it gives
-        // the id of the last line emitted.
-        _drip = new Timer(_ =>
+        // Each session has its own timer, which its Disconnect disposes. The counter shown is read
+        // without incrementing, so it gives the id of the last line emitted.
+        _drips[s] = new Timer(_ =>
             EmitLine(s, Span($"A wandering monster shuffles past. (#{Interlocked.Read(ref _lineId)})", ColorRef.Palette(5))),
             null, 1000, 1000);
         return s;
@@ -51,8 +50,8 @@ public sealed class InMemoryCore : ICore, IDisposable
 
     public void Disconnect(ulong session)
     {
-        _drip?.Dispose();
-        _drip = null;
+        if (_drips.Remove(session, out var drip))
+            drip.Dispose();
         Emit(sink => sink.OnState(session, ConnectionState.Closed));
     }
 
@@ -581,7 +580,8 @@ public sealed class InMemoryCore : ICore, IDisposable
 
     public void Dispose()
     {
-        _drip?.Dispose();
+        foreach (var drip in _drips.Values)
+            drip.Dispose();
     }
 
     /// <summary>
