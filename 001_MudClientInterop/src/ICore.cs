@@ -4,7 +4,7 @@ using MudClient.Model;
 namespace MudClient.Interop;
 
 /// <summary>
-/// The managed core surface (M0.8 step 6).
+/// The managed core surface.
 /// </summary>
 public interface ICore : IDisposable
 {
@@ -41,7 +41,7 @@ public interface ICore : IDisposable
     /// </summary>
     int PhoneTransferStart(string character, byte[] settings, byte[] map);
     int PhoneTransferStartBundle(string label, byte[] bundle);
-    string PhoneTransferUrl(string host);                      // PB52
+    string PhoneTransferUrl(string host);
     void PhoneTransferStop();
     byte[] EncodeSettings(SettingsTree tree);
     IReadOnlyList<CharacterSession> ListCharacters();
@@ -53,7 +53,7 @@ public interface ICore : IDisposable
     byte[] ExportMap(string name);
     MapData DecodeMap(byte[] cbor);
     MapData GetMap(string name);
-    MapData GetZone(string name, long zoneId);         // PB75a one-zone view
+    MapData GetZone(string name, long zoneId);         // one-zone view
     IReadOnlyList<MapZone> ListZones(string name);
     long AddMapZone(string map, string name);
     bool RenameMapZone(string map, long zoneId, string name);
@@ -62,7 +62,7 @@ public interface ICore : IDisposable
     /// Returns how many rooms were moved; dx and dy shift their positions unless autoOffset lets
     /// the core pick an offset.
     /// </summary>
-    int SetRoomsZone(string map, long zoneId, IReadOnlyList<long> roomIds, int dx, int dy, bool autoOffset); // PB75f
+    int SetRoomsZone(string map, long zoneId, IReadOnlyList<long> roomIds, int dx, int dy, bool autoOffset);
     void AttachMap(ulong session, string name);
     /// <summary>
     /// Null when the map has no current room, rather than a sentinel id.
@@ -70,15 +70,15 @@ public interface ICore : IDisposable
     long? GetCurrentRoom(string name);
     void SetCurrentRoom(string name, long roomId);
     MapPath FindPath(string name, long from, long to);
-    bool SetRoomName(string map, long roomId, string shortName);   // dot-rename (2c)
+    bool SetRoomName(string map, long roomId, string shortName);   // dot-rename
     bool SetRoomColor(string map, long roomId, MapColor? color);
     bool SetMapConfig(string map, MapConfig config);
     bool SetMapLegend(string map, IReadOnlyList<MapLegendEntry> legend);
-    bool SetMapConfirm(ulong session, bool on);                     // confirm-on-relink (2c)
+    bool SetMapConfirm(ulong session, bool on);                     // confirm-on-relink
 
     void SetMapping(ulong session, bool on);
     bool MapUndo(ulong session);
-    // PB66 build-mode primitives
+    // build-mode primitives
     bool DeleteMapRoom(string map, long roomId);
     bool SetMapAlwaysCreate(ulong session, bool on);
     bool MoveMapRoom(string map, long id, int x, int y, int z);

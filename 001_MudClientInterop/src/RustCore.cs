@@ -5,7 +5,7 @@ using MudClient.Model;
 
 namespace MudClient.Interop;
 
-/// <summary>Rust-core-backed <see cref="ICore"/> (design-v4 §3). The core runs on its own
+/// <summary>Rust-core-backed <see cref="ICore"/>. The core runs on its own
 /// thread; <c>Drain</c> is the only thread that mutates client state.</summary>
 public sealed unsafe class RustCore : ICore, IDisposable
 {
@@ -92,7 +92,7 @@ public sealed unsafe class RustCore : ICore, IDisposable
     public bool MenuClick(ulong session, string itemId, string selWord, string selLine) =>
         NativeMethods.mudcore_session_menu_click(_core, session, itemId, selWord, selLine) == MudStatus.Ok;
 
-    /// <summary>The session's confirmed %VAR table (checkpoint-6) — the UI polls this for Aardwolf's
+    /// <summary>The session's confirmed %VAR table — the UI polls this for Aardwolf's
     /// charstat fields (name/class/position/exp/level). Null when the session is gone or export fails.</summary>
     public IReadOnlyDictionary<string, string>? GetSessionVariables(ulong session)
     {
@@ -200,7 +200,7 @@ public sealed unsafe class RustCore : ICore, IDisposable
     private ImportResult ImportViaCore(string path)
     {
         // Cores probe in order: zMUD export, then Mudlet XML. The blob is the normalized
-        // name-form CBOR tree the UI shows and tick 3's emulation DSL consumes.
+        // name-form CBOR tree the UI shows and the emulation DSL consumes.
         var status = NativeMethods.mudcore_settings_import_file(_core, path, out var blob);
         if (status != MudStatus.Ok)
         {
@@ -211,7 +211,7 @@ public sealed unsafe class RustCore : ICore, IDisposable
         var name = Path.GetFileNameWithoutExtension(path);
         // Import only PROPOSES: load the tree into core state under the proposed name (the
         // UI's edits then flow through mudcore_settings_update_item), but apply to nothing
-        // (design-v4 §14 Q1 — "import doesn't apply by itself").
+        // ("import doesn't apply by itself").
         NativeMethods.mudcore_settings_load(_core, name, (byte*)blob.ptr, blob.len);
         var tree = Cbor.TryDecodeTree((byte*)blob.ptr, (int)blob.len);
         NativeMethods.mudcore_blob_free(ref blob);
@@ -355,7 +355,7 @@ public sealed unsafe class RustCore : ICore, IDisposable
         return list;
     }
 
-    // --- maps (tick 5, design-v4 §15) ---
+    // --- maps ---
 
     public bool ImportMapFile(string path, string name) =>
         NativeMethods.mudcore_map_import_file(_core, path, name) == MudStatus.Ok;

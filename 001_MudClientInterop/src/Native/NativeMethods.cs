@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 
 namespace MudClient.Interop.Native;
 
-/// <summary>Result status per the header (M2).</summary>
+/// <summary>Result status per the header.</summary>
 internal enum MudStatus : byte
 {
     Ok          = 0,
@@ -14,7 +14,7 @@ internal enum MudStatus : byte
     Truncated   = 6,
 }
 
-/// <summary>Owned byte buffer (M2). Free with <c>mudcore_blob_free</c>.</summary>
+/// <summary>Owned byte buffer. Free with <c>mudcore_blob_free</c>.</summary>
 [StructLayout(LayoutKind.Sequential)]
 internal struct MudBlob
 {
@@ -27,7 +27,7 @@ internal struct MudBlob
     public nuint cap;
 }
 
-/// <summary>One drained closed line (M2.8).</summary>
+/// <summary>One drained closed line.</summary>
 [StructLayout(LayoutKind.Sequential)]
 internal struct MudEvent
 {
@@ -53,7 +53,7 @@ internal struct MudEvent
     public byte   flags;
 }
 
-/// <summary>Drained batch; pointers valid until the next drain on this core (M2.8.4).</summary>
+/// <summary>Drained batch; pointers valid until the next drain on this core.</summary>
 [StructLayout(LayoutKind.Sequential)]
 internal struct MudEventBatch
 {
@@ -69,7 +69,7 @@ internal struct MudEventBatch
     public nuint  text_len;
 }
 
-/// <summary>A styled run with foreground and background colours (M2.7.1).</summary>
+/// <summary>A styled run with foreground and background colours.</summary>
 [StructLayout(LayoutKind.Sequential)]
 internal struct MudSpan
 {
