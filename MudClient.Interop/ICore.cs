@@ -1,4 +1,3 @@
-using MudClient.Interop.Native;
 using MudClient.Model;
 
 namespace MudClient.Interop;

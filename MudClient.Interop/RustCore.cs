@@ -691,7 +691,7 @@ public sealed unsafe class RustCore : ICore, IDisposable
     {
         // span_first indexes into the batch-wide span array, and each line owns span_count
         // consecutive entries starting there.
-        var parsed = new StyledSpan[(int)e.span_count];
+        var parsed = new StyledSpan[e.span_count];
         for (var i = 0; i < e.span_count; i++)
         {
             var s = spans[(int)e.span_first + i];

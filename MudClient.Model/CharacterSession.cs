@@ -1,4 +1,4 @@
-using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace MudClient.Model;
 
@@ -101,29 +101,29 @@ public sealed record CharacterSession
     /// Both conditions are required, so a true flag with a blank name inherits nothing. These
     /// derived values are excluded from JSON so they are never saved alongside their inputs.
     /// </summary>
-    [System.Text.Json.Serialization.JsonIgnore]
+    [JsonIgnore]
     public bool InheritsBase => UseSharedSettings && !string.IsNullOrWhiteSpace(SharedSettingsName);
-    [System.Text.Json.Serialization.JsonIgnore]
+    [JsonIgnore]
     public string? BaseSettingsName => InheritsBase ? SharedSettingsName : null;
 
     /// <summary>
     /// A slug that is empty or only whitespace counts as absent. For example, Slug "  " with Id
     /// "a1" gives "a1".
     /// </summary>
-    [System.Text.Json.Serialization.JsonIgnore]
+    [JsonIgnore]
     public string EffectiveSlug => !string.IsNullOrWhiteSpace(Slug) ? Slug! : Id;
     /// <summary>
     /// Settings keys always follow the character's own slug. Inheritance is exposed separately
     /// through BaseSettingsName, not by changing this key.
     /// </summary>
-    [System.Text.Json.Serialization.JsonIgnore]
+    [JsonIgnore]
     public string CoreSettingsKey => EffectiveSlug;
     /// <summary>
     /// A shared map with a blank name yields null rather than falling back to the slug, so callers
     /// must handle a missing map key. Without UseSharedMap the key is always the character's own
     /// EffectiveSlug.
     /// </summary>
-    [System.Text.Json.Serialization.JsonIgnore]
+    [JsonIgnore]
     public string? CoreMapKey => !UseSharedMap ? EffectiveSlug
                                 : !string.IsNullOrWhiteSpace(SharedMapName) ? SharedMapName : null;
 }

@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace MudClient.Model;
 
 /// <summary>Display preferences: per-surface font/color and the ANSI/MUD-code palette.</summary>

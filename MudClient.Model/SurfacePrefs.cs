@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace MudClient.Model;
 
 /// <summary>Per-surface (output / input / chat popup) display preferences.</summary>
